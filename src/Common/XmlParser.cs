@@ -1,4 +1,3 @@
-using BrariTro.Test;
 using System;
 using System.Collections.Generic;
 using System.IO;

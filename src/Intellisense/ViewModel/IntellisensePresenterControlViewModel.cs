@@ -1,5 +1,6 @@
 using BrariTro.Common;
 using BrariTro.Intellisense.Model;
+using BrariTro.Intellisense.View;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Language.Intellisense;
 using Microsoft.VisualStudio.Shell;
