@@ -221,7 +221,7 @@ namespace BrariTro.Common
         {
             var text = GetCurrentStringOfPosition(snapshot, currentCaretPosition, '=');
 
-            var isMatch = Regex.IsMatch(text, @"=\s*""\s*{\s*Binding\s*(?:\w+\.\w*)*$");
+            var isMatch = Regex.IsMatch(text, @"=\s*""\s*{\s*Binding\s*(?:\w+\.)*\w*$");
             return isMatch;
         }
 
@@ -245,7 +245,7 @@ namespace BrariTro.Common
         {
             var text = GetCurrentStringOfPosition(snapshot, currentCaretPosition, '<');
 
-            var isMatch = Regex.IsMatch(text, @"<(?:\s*)?Entity(?:.*)?BasedOn(?:\s*)?=(?:\s*)?""(\w*)?");
+            var isMatch = Regex.IsMatch(text, @"<(?:\s*)?Entity(?:.*)?BasedOn(?:\s*)?=(?:\s*)?""(\w*)?$");
             return isMatch;
         }
 

@@ -43,6 +43,26 @@ namespace BrariTro.Tests
         }
 
         [Theory]
+        [InlineData("{Binding Number}", "{Binding Num$ber}")]
+        [InlineData("{Binding Customer.Name}", "{Binding Cust$omer.Name}")]
+        public void BindingPathWithOrWithoutDotsIsAViewBinding(string binding, string caret)
+        {
+            var (snapshot, position) = Definitions.Caret(Definitions.OrderCardView.Replace(binding, caret), ViewFile);
+
+            Assert.Equal(CompletionType.ViewBinding, ParserUtils.GetCurrentContext(snapshot, position).ContextType);
+        }
+
+        [Fact]
+        public void OnlyTheBasedOnValueOfAnEntityTagIsAnEntity()
+        {
+            var basedOn = Definitions.Caret(Definitions.OrderEntity.Replace("BasedOn=\"Document\"", "BasedOn=\"Docu$ment\""), "Order.Entity.xml");
+            var feature = Definitions.Caret(Definitions.OrderEntity.Replace("FeatureName=\"Sales\">", "FeatureName=\"Sa$les\">"), "Order.Entity.xml");
+
+            Assert.Equal(CompletionType.Entity, ParserUtils.GetCompletionType(basedOn.Snapshot, basedOn.Position));
+            Assert.Equal(CompletionType.Feature, ParserUtils.GetCompletionType(feature.Snapshot, feature.Position));
+        }
+
+        [Theory]
         [InlineData("<Property Name=\"Number\" Type=\"In$t32\" />", CompletionType.EntityAndEnumeration)]
         [InlineData("<Property Name=\"Number\" DependsOn=\"Cust$omer\" />", CompletionType.Property)]
         [InlineData("<Filter Name=\"State\" FilterName=\"Op$en\" />", CompletionType.Filter)]
