@@ -99,6 +99,14 @@ namespace BrariTro.Intellisense.ViewModel
                 return m_nextCommandHandler.Exec(ref pguidCmdGroup, commandID, nCmdexecopt, pvaIn, pvaOut);
             }
 
+            // Go To Definition opens the definition of the name at the caret; when none is found,
+            // the command goes down the chain.
+            if (pguidCmdGroup == VSConstants.GUID_VSStandardCommandSet97 && commandID == (uint)VSConstants.VSStd97CmdID.GotoDefn
+                && this.TryGoToDefinition())
+            {
+                return VSConstants.S_OK;
+            }
+
             // Get char sent in, this does not exist when it isn't a printable character
             char typedChar = char.MinValue;
             if (pguidCmdGroup == VSConstants.VSStd2K && commandID == (uint)VSConstants.VSStd2KCmdID.TYPECHAR)
@@ -201,6 +209,31 @@ namespace BrariTro.Intellisense.ViewModel
 
             if (handled) return VSConstants.S_OK;
             return hresult;
+        }
+
+        /// <summary>
+        /// Reads the context and the name at the caret as quick info does, and opens the file that
+        /// defines the name with the caret on the definition
+        /// </summary>
+        /// <returns>False when no definition is found</returns>
+        private bool TryGoToDefinition()
+        {
+            var snapshot = this.m_textView.TextBuffer.CurrentSnapshot;
+            var position = this.m_textView.Caret.Position.BufferPosition.Position;
+            var context = ParserUtils.GetCurrentContext(snapshot, position);
+            var text = ParserUtils.FindRelevantText(snapshot, position, false);
+
+            var definition = EntityParser.Instance.GetDefinitionPath(text, context);
+            if (definition == null)
+            {
+                return false;
+            }
+
+            VsShellUtilities.OpenDocument(this.m_provider.ServiceProvider, definition.FilePath, VSConstants.LOGVIEWID.TextView_guid,
+                out _, out _, out _, out IVsTextView view);
+            // The definition's line and position are 1-based, the text view's are 0-based.
+            view.SetCaretPos(definition.LineNumber - 1, definition.LinePosition - 1);
+            return true;
         }
 
         private bool CommitSession()
