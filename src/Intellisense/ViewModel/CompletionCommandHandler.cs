@@ -218,6 +218,9 @@ namespace BrariTro.Intellisense.ViewModel
         /// <returns>False when no definition is found</returns>
         private bool TryGoToDefinition()
         {
+            // Must be check when a method is called from UI thread
+            ThreadHelper.ThrowIfNotOnUIThread(nameof(TryGoToDefinition));
+
             var snapshot = this.m_textView.TextBuffer.CurrentSnapshot;
             var position = this.m_textView.Caret.Position.BufferPosition.Position;
             var context = ParserUtils.GetCurrentContext(snapshot, position);
