@@ -108,9 +108,11 @@ namespace BrariTro.Tests
         /// </summary>
         public CompletionData Index()
         {
-            var parser = new XmlParser(new List<string> { Folder });
+            var parser = Parser();
             return parser.GetDataOutOfFiles(parser.GetFilesInAllDirectories("*.xml"));
         }
+
+        public XmlParser Parser() => new XmlParser(new List<string> { Folder });
 
         public EntityParser EntityParser() => new EntityParser { CompletionData = Index() };
 

@@ -55,11 +55,11 @@ namespace BrariTro.Tests
             using (var definitions = new Definitions())
             {
                 definitions.Write(Path.Combine("UnitTests", "Skipped.xml"), Definitions.OrderExtension);
-                var files = new XmlParser(new List<string> { definitions.Folder }).GetFilesInAllDirectories("*.xml");
+                var files = definitions.Parser().GetFilesInAllDirectories("*.xml");
 
                 Assert.Equal(5, files.Length);
                 Assert.DoesNotContain(files, f => f.Contains("UnitTests"));
-                Assert.Null(new XmlParser(new List<string> { definitions.Folder }).GetFilesInAllDirectories("*.json"));
+                Assert.Null(definitions.Parser().GetFilesInAllDirectories("*.json"));
                 Assert.Null(new XmlParser(new List<string>()).GetFilesInAllDirectories("*.xml"));
             }
         }
@@ -70,7 +70,7 @@ namespace BrariTro.Tests
             using (var definitions = new Definitions())
             {
                 var data = definitions.Index();
-                var parser = new XmlParser(new List<string> { definitions.Folder });
+                var parser = definitions.Parser();
                 var file = definitions.Write(Path.Combine("Sales", "CustomerExtension.xml"),
 @"<?xml version=""1.0"" encoding=""utf-8""?>
 <Entities xmlns=""http://schemas.example/EntityMetaSchema.xsd"">
@@ -100,7 +100,7 @@ namespace BrariTro.Tests
             {
                 var file = definitions.Write("Broken.xml", "<Entities xmlns=\"" + Definitions.Entities + "\"><Entity Name=\"X\">");
 
-                var fileBase = new XmlParser(new List<string> { definitions.Folder }).CreateFileBaseOutOfFile(file);
+                var fileBase = definitions.Parser().CreateFileBaseOutOfFile(file);
 
                 Assert.Equal(file, fileBase.DefinitionFile.FilePath);
                 Assert.Empty(fileBase.CompletionData.Entities);
