@@ -35,6 +35,7 @@ namespace BrariTro.Intellisense.View
 
             m_viewModel.ScrollEvent += ViewModel_ScrollEvent;
             m_viewModel.ToolTipEvent += ViewModel_ToolTipEvent;
+            m_session.Dismissed += Session_Dismissed;
         }
 
         public UIElement SurfaceElement => this;
@@ -92,6 +93,11 @@ namespace BrariTro.Intellisense.View
         private void ViewModel_ToolTipEvent(object sender, EventArgs args)
         {
             m_viewModel.SetToolTip(m_toolTip, sender, CompletionsListView);
+        }
+
+        private void Session_Dismissed(object sender, EventArgs args)
+        {
+            ((CustomToolTipViewModel)m_toolTip.DataContext).IsOpen = false;
         }
 
         private void CompletionItem_MouseEnter(object sender, MouseEventArgs e)
