@@ -673,7 +673,9 @@ namespace BrariTro.Common
                     // A BasedOn name that matches no collected entity contributes nothing.
                     if (entities.ContainsKey(entity.Value.BasedOn))
                     {
-                        entity.Value.Properties.AddRange(GetBasedOnProperties(entities[entity.Value.BasedOn], entities));
+                        // Except leaves out what the entity already holds and what the chain repeats, as a
+                        // based on entity enumerated earlier already holds its own based on properties.
+                        entity.Value.Properties.AddRange(GetBasedOnProperties(entities[entity.Value.BasedOn], entities).Except(entity.Value.Properties).ToList());
                     }
                 }
             }
@@ -686,16 +688,18 @@ namespace BrariTro.Common
         /// </summary>
         /// <param name="entity">Entity from which the properties are tried to add to.</param>
         /// <param name="entities">Dictionary of entities.</param>
+        /// <param name="visited">Entities whose based on entity has already been followed, so a BasedOn cycle ends.</param>
         /// <returns>A list of properties form the given entity and its based on hierarchy.</returns>
-        List<Property> GetBasedOnProperties(Entity entity, Dictionary<string, Entity> entities)
+        List<Property> GetBasedOnProperties(Entity entity, Dictionary<string, Entity> entities, HashSet<Entity> visited = null)
         {
             List<Property> properties = new List<Property>();
             properties.AddRange(entity.Properties);
-            if (entity.BasedOn != null)
+            visited = visited ?? new HashSet<Entity>();
+            if (entity.BasedOn != null && visited.Add(entity))
             {
                 if (entities.ContainsKey(entity.BasedOn))
                 {
-                    properties.AddRange(GetBasedOnProperties(entities[entity.BasedOn], entities));
+                    properties.AddRange(GetBasedOnProperties(entities[entity.BasedOn], entities, visited));
                 }
             }
 

@@ -94,6 +94,32 @@ namespace BrariTro.Tests
         }
 
         [Fact]
+        public void BasedOnChainsAndCyclesAddEachPropertyOnce()
+        {
+            using (var definitions = new Definitions())
+            {
+                // Invoice is enumerated before Reminder, so it already holds Order's and Document's
+                // properties when Reminder follows the chain.
+                definitions.Write("Billing.xml", "<Entities xmlns=\"" + Definitions.Entities + @""">
+  <Entity Name=""Invoice"" BasedOn=""Order""><Properties><Property Name=""Due"" Type=""DateTime"" /></Properties></Entity>
+  <Entity Name=""Reminder"" BasedOn=""Invoice""><Properties><Property Name=""Level"" Type=""Int32"" /></Properties></Entity>
+  <Entity Name=""Memo"" BasedOn=""Memo""><Properties><Property Name=""Text"" Type=""String"" /></Properties></Entity>
+  <Entity Name=""Ping"" BasedOn=""Pong""><Properties><Property Name=""Sent"" Type=""DateTime"" /></Properties></Entity>
+  <Entity Name=""Pong"" BasedOn=""Ping""><Properties><Property Name=""Received"" Type=""DateTime"" /></Properties></Entity>
+</Entities>");
+
+                var entities = definitions.Index().Entities;
+
+                var reminder = entities["Reminder"].Properties;
+                Assert.Single(reminder, p => p.Name == "Created");
+                Assert.Equal(reminder.Distinct(), reminder);
+                Assert.Equal(new[] { "Text" }, entities["Memo"].Properties.Select(p => p.Name));
+                Assert.Equal(new[] { "Received", "Sent" }, entities["Ping"].Properties.Select(p => p.Name).OrderBy(n => n));
+                Assert.Equal(new[] { "Received", "Sent" }, entities["Pong"].Properties.Select(p => p.Name).OrderBy(n => n));
+            }
+        }
+
+        [Fact]
         public void BrokenFileGivesAnEmptyFileBase()
         {
             using (var definitions = new Definitions())
