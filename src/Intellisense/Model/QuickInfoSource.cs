@@ -30,8 +30,11 @@ namespace BrariTro.Intellisense.Model
         {
             var snapshot = m_subjectBuffer.CurrentSnapshot;
             var triggerPoint = session.GetTriggerPoint(snapshot);
-            // Throws if the session has no trigger point in this snapshot, because Value is read
-            // before the null check below.
+            // A session with no trigger point in this snapshot gets no tooltip.
+            if (triggerPoint == null)
+            {
+                return Task.FromResult<QuickInfoItem>(null);
+            }
             var position = triggerPoint.Value.Position;
             var point = session.GetTriggerPoint(snapshot);
             var ss = ParserUtils.GetCompletionType(snapshot, position);

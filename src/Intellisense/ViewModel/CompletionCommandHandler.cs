@@ -128,7 +128,9 @@ namespace BrariTro.Intellisense.ViewModel
                         var spaceChar = ' ';
                         // A session opened right after a space is left unfiltered, so the whole
                         // list stays visible instead of being narrowed by empty applicable text.
-                        if (!(spaceChar.Equals((this.m_textView.Caret.Position.BufferPosition - 1).GetChar())))
+                        // At the start of the document no character precedes the caret.
+                        if (this.m_textView.Caret.Position.BufferPosition.Position == 0
+                            || !(spaceChar.Equals((this.m_textView.Caret.Position.BufferPosition - 1).GetChar())))
                         {
                             this.m_completionSession.Filter();
                         }
@@ -241,9 +243,9 @@ namespace BrariTro.Intellisense.ViewModel
 
         private bool CommitSession()
         {
-            // Commit happens only when the selected set has a selection status; otherwise the
+            // Commit happens only when an item of the selected set is selected; otherwise the
             // caller dismisses the session instead.
-            if (m_completionSession.SelectedCompletionSet.SelectionStatus != null)
+            if (m_completionSession.SelectedCompletionSet.SelectionStatus.IsSelected)
             {
                 m_completionSession.Commit();
                 return true;
