@@ -340,7 +340,7 @@ namespace BrariTro.Common
             // gives "C:\a\".
             var pathParts = solutionPath.Split('\\');
             var sb = new System.Text.StringBuilder();
-            for (int i = 0, lenght = pathParts.Count() - 1; i < lenght; i++)
+            for (int i = 0, length = pathParts.Count() - 1; i < length; i++)
             {
                 sb.Append(pathParts[i]);
                 sb.Append("\\");

@@ -8,7 +8,7 @@ namespace BrariTro.Common
 
         public string ParentView { get; set; }
 
-        public string EnityName { get; set; }
+        public string EntityName { get; set; }
 
         public ViewType ViewType { get; set; }
 

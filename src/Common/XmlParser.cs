@@ -415,7 +415,7 @@ namespace BrariTro.Common
                 {
                     FeatureName = element.Attribute("FeatureName")?.Value,
                     ParentView = element.Attribute("ParentViewName")?.Value,
-                    EnityName = element.Attribute("EntityType")?.Value,
+                    EntityName = element.Attribute("EntityType")?.Value,
                     ViewType = viewType,
                     DefinitionFile = new FileData(file, lineInfo.LineNumber, lineInfo.LinePosition)
                 };

@@ -44,7 +44,7 @@ namespace BrariTro.Tests
                 var view = data.GetViewByFilePath(viewFile);
                 Assert.Equal(Path.ChangeExtension(viewFile, null), view.Name);
                 Assert.Equal(ViewType.Card, view.ViewType);
-                Assert.Equal("Order", view.EnityName);
+                Assert.Equal("Order", view.EntityName);
                 Assert.Equal("Sales", view.FeatureName);
             }
         }

@@ -75,16 +75,16 @@ namespace BrariTro.Intellisense.Model
             if (currentPoint > 0)
                 currentPoint -= 1;
 
-            var extend = GetTextEntent(currentPoint);
+            var extent = GetTextExtent(currentPoint);
 
-            return currentPoint.Snapshot.CreateTrackingSpan(extend.Span, SpanTrackingMode.EdgeInclusive);
+            return currentPoint.Snapshot.CreateTrackingSpan(extent.Span, SpanTrackingMode.EdgeInclusive);
         }
 
-        private Microsoft.VisualStudio.Text.Operations.TextExtent GetTextEntent(SnapshotPoint currentPoint)
+        private Microsoft.VisualStudio.Text.Operations.TextExtent GetTextExtent(SnapshotPoint currentPoint)
         {
-            var extend = m_sourceProvider.NavigatorService
+            var extent = m_sourceProvider.NavigatorService
                 .GetTextStructureNavigator(m_textBuffer).GetExtentOfWord(currentPoint);
-            var text = extend.Span.GetText();
+            var text = extent.Span.GetText();
             // Words that hold the sub-entry separator, or are a lone space or quote, get a
             // recomputed span so that the already typed prefix is replaced.
             if (
@@ -93,12 +93,12 @@ namespace BrariTro.Intellisense.Model
                 text.Equals("\"")
             )
             {
-                var span = GetSnapshotSpan(extend.Span);
+                var span = GetSnapshotSpan(extent.Span);
                 return new Microsoft.VisualStudio.Text.Operations.TextExtent(span, true);
             }
             else
             {
-                return extend;
+                return extent;
             }
         }
 

@@ -120,7 +120,7 @@ namespace BrariTro.Intellisense.ViewModel
             {
                 // The update command only opens a new list; it never refilters one that is already
                 // showing.
-                if (IsCompletionSessionNullOrDissmissed())
+                if (IsCompletionSessionNullOrDismissed())
                 {
                     this.TryTriggerCompletion();
                     if (IsCompletionSessionActive())
@@ -184,7 +184,7 @@ namespace BrariTro.Intellisense.ViewModel
                 var dotChar = '.';
                 // A dot can end the session started above, so a second attempt is made to open a
                 // list for the text after the dot.
-                if (dotChar.Equals(typedChar) && IsCompletionSessionNullOrDissmissed())
+                if (dotChar.Equals(typedChar) && IsCompletionSessionNullOrDismissed())
                 {
                     this.TryTriggerCompletion();
                 }
@@ -263,7 +263,7 @@ namespace BrariTro.Intellisense.ViewModel
         /// The active session is null or dismissed
         /// </summary>
         /// <returns></returns>
-        private bool IsCompletionSessionNullOrDissmissed()
+        private bool IsCompletionSessionNullOrDismissed()
         {
             return m_completionSession == null || m_completionSession.IsDismissed;
         }
