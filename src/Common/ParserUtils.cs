@@ -96,7 +96,7 @@ namespace BrariTro.Common
             if (IsInBasedOnWithEntity(snapshot, currentCaretPosition))
                 return CompletionType.Entity;
 
-            return IsEntityContext(snapshot, currentCaretPosition);
+            return GetEntityContextType(snapshot, currentCaretPosition);
         }
 
         private static string GetCurrentElement(string text)
@@ -121,7 +121,7 @@ namespace BrariTro.Common
             return openTags;
         }
 
-        private static CompletionType IsEntityContext(ITextSnapshot snapshot, int currentCaretPosition)
+        private static CompletionType GetEntityContextType(ITextSnapshot snapshot, int currentCaretPosition)
         {
             var textBeforeCaret = snapshot.GetText().Substring(0, currentCaretPosition);
             var attributeTag = GetAttribute(snapshot, currentCaretPosition);

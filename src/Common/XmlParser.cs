@@ -172,13 +172,13 @@ namespace BrariTro.Common
                         fileBase.CompletionData.Entities = ReadEntityElement(elements, "Name", file);
 
                         // The extension elements are put on a separate FileBase and updated so that their properties are added to already existing entities.
-                        FileBase fileBaseFin = new FileBase(new FileData(file));
+                        FileBase extensionFileBase = new FileBase(new FileData(file));
                         // Extensions are keyed by their Target attribute. Merging them into this
                         // file's entities appends their properties to the target. A target that is
                         // not defined in this same file is added as its own entry, with no
                         // EntityFile.
-                        fileBaseFin.CompletionData.Entities = ReadEntityElement(extensionElements, "Target", file);
-                        fileBase.CompletionData.Entities = UpdateEntities(fileBase.CompletionData.Entities, fileBaseFin);
+                        extensionFileBase.CompletionData.Entities = ReadEntityElement(extensionElements, "Target", file);
+                        fileBase.CompletionData.Entities = UpdateEntities(fileBase.CompletionData.Entities, extensionFileBase);
 
                         fileBase.CompletionData.Enumerations = ReadEnumerationElement(enumerationElements, file);
                         fileBase.CompletionData.FormattedTexts = ReadFormattedTextElement(formattedTextElements, file);

@@ -105,15 +105,15 @@ namespace BrariTro.Intellisense.Model
         private SnapshotSpan GetSnapshotSpan(SnapshotSpan span)
         {
             var text = span.GetText();
-            // x is the length of the first dot match; the lazy \w*? matches nothing, so x is 1
-            // when the text has a dot and 0 otherwise.
-            var x = System.Text.RegularExpressions.Regex.Match(span.GetText(), @"\.(?:\w*?)").Value.Length;
+            // endOffset is the length of the first dot match; the lazy \w*? matches nothing, so it
+            // is 1 when the text has a dot and 0 otherwise.
+            var endOffset = System.Text.RegularExpressions.Regex.Match(span.GetText(), @"\.(?:\w*?)").Value.Length;
             if (" ".Equals(text) || "\"".Equals(text))
-                x = 1;
+                endOffset = 1;
 
             // Reaches back ReplacePartLength characters from the word start. Example: start 40,
-            // ReplacePartLength 5, x 1 gives span 35..41.
-            return new SnapshotSpan(span.Start - m_completionList.ReplacePartLength, span.Start + x);
+            // ReplacePartLength 5, endOffset 1 gives span 35..41.
+            return new SnapshotSpan(span.Start - m_completionList.ReplacePartLength, span.Start + endOffset);
         }
 
         public void Dispose()

@@ -37,10 +37,10 @@ namespace BrariTro.Intellisense.Model
             }
             var position = triggerPoint.Value.Position;
             var point = session.GetTriggerPoint(snapshot);
-            var ss = ParserUtils.GetCompletionType(snapshot, position);
+            var completionType = ParserUtils.GetCompletionType(snapshot, position);
             // Returns no tooltip outside positions that ParserUtils classifies as a completion
             // type.
-            if (point != null && ss != CompletionType.None)
+            if (point != null && completionType != CompletionType.None)
             {
                 var quickInfo = CreateQuickInfoItem(session, snapshot, position);
                 if (quickInfo != null && quickInfo.QuickInfo != null)

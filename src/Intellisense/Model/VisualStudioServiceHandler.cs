@@ -15,9 +15,9 @@ namespace BrariTro.Intellisense.Model
     {
         public static VisualStudioServiceHandler Instance { get; private set; } = new VisualStudioServiceHandler();
 
-        private bool m_SolutionOpenCalled;
+        private bool m_solutionOpenCalled;
         private IServiceProvider m_serviceProvider;
-        private EnvDTE.SolutionEvents m_SolutionEvents;
+        private EnvDTE.SolutionEvents m_solutionEvents;
         private IVsSolution m_vsSolution;
 
         static VisualStudioServiceHandler()
@@ -56,9 +56,9 @@ namespace BrariTro.Intellisense.Model
             var dte2 = (EnvDTE80.DTE2)ServiceProvider?.GetService(typeof(EnvDTE.DTE));
             // The events object is kept in a field so the Opened handler stays attached while the
             // instance lives.
-            m_SolutionEvents = dte2.Events.SolutionEvents;
+            m_solutionEvents = dte2.Events.SolutionEvents;
 #pragma warning disable VSTHRD010 // Invoke single-threaded types on Main thread
-            m_SolutionEvents.Opened += SolutionEvents_Opened;
+            m_solutionEvents.Opened += SolutionEvents_Opened;
 #pragma warning restore VSTHRD010 // Invoke single-threaded types on Main thread
 
             // Throws when the solution service is unavailable rather than continuing without
@@ -66,7 +66,7 @@ namespace BrariTro.Intellisense.Model
             m_vsSolution = (IVsSolution)ServiceProvider.GetService(typeof(SVsSolution)) ?? throw new InvalidOperationException();
             // The cast makes the same events object serve as the solution events sink, and the
             // advise cookie is discarded.
-            m_vsSolution.AdviseSolutionEvents((IVsSolutionEvents)m_SolutionEvents, out var _);
+            m_vsSolution.AdviseSolutionEvents((IVsSolutionEvents)m_solutionEvents, out var _);
         }
 
         private void SolutionEvents_Opened()
@@ -74,12 +74,12 @@ namespace BrariTro.Intellisense.Model
             ThreadHelper.ThrowIfNotOnUIThread("SolutionEvents_Opened");
             // The flag alternates on every call, so only every second Opened notification reaches
             // GetSolutionPath; the first call after start does.
-            if (m_SolutionOpenCalled)
+            if (m_solutionOpenCalled)
             {
-                m_SolutionOpenCalled = false;
+                m_solutionOpenCalled = false;
                 return;
             }
-            m_SolutionOpenCalled = true;
+            m_solutionOpenCalled = true;
             GetSolutionPath();
         }
 

@@ -338,12 +338,12 @@ namespace BrariTro.Intellisense.ViewModel
             ThreadHelper.ThrowIfNotOnUIThread();
 
             var completion = (Completion)obj;
-            var digging = this.UserText;
+            var userText = this.UserText;
             // An empty or dot-only prefix filters nothing, so a list opened just after a dot shows
             // every entry.
-            if (digging != null && digging != "." && !string.IsNullOrWhiteSpace(digging))
+            if (userText != null && userText != "." && !string.IsNullOrWhiteSpace(userText))
             {
-                if (completion.DisplayText?.ToLower()?.StartsWith(digging) != true)
+                if (completion.DisplayText?.ToLower()?.StartsWith(userText) != true)
                 {
                     return false;
                 }
@@ -431,22 +431,22 @@ namespace BrariTro.Intellisense.ViewModel
             return false;
         }
 
-        private HashSet<string> GetParentFeatures(HashSet<string> featuresList, Dictionary<string, Feature> allfeatures)
+        private HashSet<string> GetParentFeatures(HashSet<string> featuresList, Dictionary<string, Feature> allFeatures)
         {
             // A list of all of the features that participate in the completion filter
             var featuresFilterList = new HashSet<string>();
 
             foreach (var item in featuresList)
             {
-                if (allfeatures.ContainsKey(item))
+                if (allFeatures.ContainsKey(item))
                 {
-                    featuresFilterList.Add(allfeatures[item].Name);
+                    featuresFilterList.Add(allFeatures[item].Name);
 
-                    if (allfeatures[item].ParentFeatureName is string parentFeatures)
+                    if (allFeatures[item].ParentFeatureName is string parentFeatures)
                     {
                         // Parents can also be comma-separated lists and are followed recursively;
                         // a cycle in the parent links would never end.
-                        featuresFilterList.UnionWith(GetParentFeatures(parentFeatures.Split(',').ToHashSet(), allfeatures));
+                        featuresFilterList.UnionWith(GetParentFeatures(parentFeatures.Split(',').ToHashSet(), allFeatures));
                     }
                 }
             }
@@ -538,14 +538,14 @@ namespace BrariTro.Intellisense.ViewModel
         /// </summary>
         private void SelectItemBasedOnTextFiltering()
         {
-            var digging = this.UserText;
+            var userText = this.UserText;
             var itemSelected = false;
 
-            if (!string.IsNullOrEmpty(digging))
+            if (!string.IsNullOrEmpty(userText))
             {
                 foreach (Completion completion in this.CompletionsCollectionView)
                 {
-                    if (completion.DisplayText?.ToLower().StartsWith(digging) == true)
+                    if (completion.DisplayText?.ToLower().StartsWith(userText) == true)
                     {
                         this.SelectItem(completion);
                         itemSelected = true;
@@ -588,22 +588,22 @@ namespace BrariTro.Intellisense.ViewModel
         {
             var newIdx = this.CompletionsCollectionView.CurrentPosition + relativeIndex;
 
-            var itemIdx = 0;
+            var itemCount = 0;
             // ICollectionView has no count property, so the filtered entries are counted by
             // walking the view.
             foreach (var item in this.CompletionsCollectionView)
-                itemIdx++;
+                itemCount++;
 
-            if (itemIdx == 0)
+            if (itemCount == 0)
             {
                 return;
             }
 
             // The new position is clamped to the filtered range, e.g. moving down 5 from position
             // 3 in a view of 6 entries lands on position 5.
-            if (newIdx >= itemIdx)
+            if (newIdx >= itemCount)
             {
-                newIdx = itemIdx - 1;
+                newIdx = itemCount - 1;
             }
             if (newIdx < 0)
             {
