@@ -34,8 +34,7 @@ namespace BrariTro.Common
         public static string GetName(string path)
         {
             // Keeps the text before the first dot, so "a.b.xml" gives "a".
-            var x = ParserUtils.GetFileName(path);
-            return x.Split('.').First();
+            return ParserUtils.GetFileName(path).Split('.').First();
         }
 
         public void UpdateFileData(string oldPath, string newPath)

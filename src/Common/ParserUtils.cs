@@ -221,32 +221,28 @@ namespace BrariTro.Common
         {
             var text = GetCurrentStringOfPosition(snapshot, currentCaretPosition, '=');
 
-            var isMatch = Regex.IsMatch(text, @"=\s*""\s*{\s*Binding\s*(?:\w+\.)*\w*$");
-            return isMatch;
+            return Regex.IsMatch(text, @"=\s*""\s*{\s*Binding\s*(?:\w+\.)*\w*$");
         }
 
         private static bool IsInBracketWithFormattedText(ITextSnapshot snapshot, int currentCaretPosition)
         {
             var text = GetCurrentStringOfPosition(snapshot, currentCaretPosition, '=');
 
-            var isMatch = Regex.IsMatch(text, @"=(?:\s*)?""(?:\s*)?{(?:\s*)?FormattedText(?:\s*)?(?:\w*\.|\w*)?$");
-            return isMatch;
+            return Regex.IsMatch(text, @"=(?:\s*)?""(?:\s*)?{(?:\s*)?FormattedText(?:\s*)?(?:\w*\.|\w*)?$");
         }
 
         private static bool IsInBracketWithFormattedTextEntity(ITextSnapshot snapshot, int currentCaretPosition)
         {
             var text = GetCurrentStringOfPosition(snapshot, currentCaretPosition, '=');
 
-            var isMatch = Regex.IsMatch(text, @"=(?:\s*)?""(?:\s*)?{(?:\s*)?FormattedText.*?{{(?:\s*)?$");
-            return isMatch;
+            return Regex.IsMatch(text, @"=(?:\s*)?""(?:\s*)?{(?:\s*)?FormattedText.*?{{(?:\s*)?$");
         }
 
         private static bool IsInBasedOnWithEntity(ITextSnapshot snapshot, int currentCaretPosition)
         {
             var text = GetCurrentStringOfPosition(snapshot, currentCaretPosition, '<');
 
-            var isMatch = Regex.IsMatch(text, @"<(?:\s*)?Entity(?:.*)?BasedOn(?:\s*)?=(?:\s*)?""(\w*)?$");
-            return isMatch;
+            return Regex.IsMatch(text, @"<(?:\s*)?Entity(?:.*)?BasedOn(?:\s*)?=(?:\s*)?""(\w*)?$");
         }
 
         private static string GetListContext(ITextSnapshot snapshot, int currentPoint)

@@ -97,12 +97,11 @@ namespace BrariTro.Common
         /// </summary>
         public static ImageSource ToImageSourceStatic(Icon icon)
         {
-            var x = Imaging.CreateBitmapSourceFromHIcon(
+            return Imaging.CreateBitmapSourceFromHIcon(
                                   icon.Handle,
                                   Int32Rect.Empty,
                                   BitmapSizeOptions.FromEmptyOptions()
                                 );
-            return x;
         }
     }
 }

@@ -60,9 +60,7 @@ namespace BrariTro.Intellisense.Model
             var currentContext = ParserUtils.GetCurrentContext(snapshot, currentPoint);
             var relevantText = ParserUtils.FindRelevantText(snapshot, currentPoint, true);
 
-            var completionList = m_schemaParser.GetCompletionSetForActiveEntity(relevantText, currentContext);
-            return completionList;
-
+            return m_schemaParser.GetCompletionSetForActiveEntity(relevantText, currentContext);
         }
 
         /// <summary>
@@ -107,7 +105,7 @@ namespace BrariTro.Intellisense.Model
             var text = span.GetText();
             // endOffset is the length of the first dot match; the lazy \w*? matches nothing, so it
             // is 1 when the text has a dot and 0 otherwise.
-            var endOffset = System.Text.RegularExpressions.Regex.Match(span.GetText(), @"\.(?:\w*?)").Value.Length;
+            var endOffset = System.Text.RegularExpressions.Regex.Match(text, @"\.(?:\w*?)").Value.Length;
             if (" ".Equals(text) || "\"".Equals(text))
                 endOffset = 1;
 

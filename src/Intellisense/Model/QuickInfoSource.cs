@@ -36,11 +36,10 @@ namespace BrariTro.Intellisense.Model
                 return Task.FromResult<QuickInfoItem>(null);
             }
             var position = triggerPoint.Value.Position;
-            var point = session.GetTriggerPoint(snapshot);
             var completionType = ParserUtils.GetCompletionType(snapshot, position);
             // Returns no tooltip outside positions that ParserUtils classifies as a completion
             // type.
-            if (point != null && completionType != CompletionType.None)
+            if (completionType != CompletionType.None)
             {
                 var quickInfo = CreateQuickInfoItem(session, snapshot, position);
                 if (quickInfo != null && quickInfo.QuickInfo != null)
@@ -69,9 +68,7 @@ namespace BrariTro.Intellisense.Model
             // completion text.
             var relevantText = ParserUtils.FindRelevantText(currentSnapshot, bufferPosition, false);
 
-            var completionParseResult = m_parser.GetQuickInfoSuggestions(relevantText, currentContext);
-
-            return completionParseResult;
+            return m_parser.GetQuickInfoSuggestions(relevantText, currentContext);
         }
     }
 }

@@ -27,8 +27,7 @@ namespace BrariTro.Intellisense.Model
 
         public IAsyncQuickInfoSource TryCreateQuickInfoSource(ITextBuffer textBuffer)
         {
-            var quickinfosource = new QuickInfoSource(this, textBuffer);
-            return quickinfosource;
+            return new QuickInfoSource(this, textBuffer);
         }
     }
 }

@@ -91,9 +91,7 @@ namespace BrariTro.Intellisense.Model
             // Throws if no service provider is set or DTE is unavailable, because the cast result
             // is dereferenced directly.
             EnvDTE.Solution solution = ((EnvDTE80.DTE2)ServiceProvider?.GetService(typeof(EnvDTE.DTE))).Solution;
-            var fullName = solution?.FullName;
-
-            return fullName;
+            return solution?.FullName;
         }
 
         public bool IsSolutionOpen()

@@ -380,7 +380,7 @@ namespace BrariTro.Intellisense.ViewModel
 
             // The type filters only apply when All is off and at least one type is enabled;
             // otherwise every entry left after the checks above is shown.
-            return this.IsAllFilterActive || activeFilters.Count() == 0 || activeFilters.FirstOrDefault( filt => filt.CompletionFilterType == completion.IconAutomationText) != null; ;
+            return this.IsAllFilterActive || activeFilters.Count() == 0 || activeFilters.FirstOrDefault( filt => filt.CompletionFilterType == completion.IconAutomationText) != null;
         }
 
         //Splits a string on each capital letter
